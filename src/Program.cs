@@ -124,7 +124,7 @@ namespace Calretix.inst
 
 
             string mEnvVariable;
-            mEnvVariable = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine);
+            mEnvVariable = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("PATH");
             // Any earlier entries for this install's bin, lib and programs folders are stripped
             // from the machine PATH first. This keeps reinstalls from adding duplicates and lets
             // uninstall write the result back as-is. Each entry is removed with its ';' and, for a
