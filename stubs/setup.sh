@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Stand-in for the product's setup on Windows: usage stubs/setup.sh HOME [MODE [ARG]].
 # It gives Mono's machine registry the keys every Windows machine has, lays the product's files
-# (stubs/calretix_home) and the built inst.exe under HOME when MODE installs or inst.exe is
-# missing, then runs HOME/programs/inst.exe MODE [ARG] as the setup would and exits with its code.
+# (stubs/calretix_home, keeping files already there) and the built inst.exe under HOME when MODE
+# installs or inst.exe is missing, then runs HOME/programs/inst.exe MODE [ARG] as the setup would
+# and exits with its code.
 set -u
 [ $# -ge 1 ] || { echo "usage: $0 HOME [MODE [ARG]]" >&2; exit 2; }
 home=$1; shift
@@ -23,7 +24,7 @@ fi
 if [[ ${1:-} == *[Ii]* ]] || [ ! -f "$home/programs/inst.exe" ]; then
     [ -f "$exe" ] || { echo "$exe is missing: build with dotnet build -c Release" >&2; exit 2; }
     mkdir -p "$home/calretix_home" "$home/programs"
-    cp -r "$stubs/calretix_home/." "$home/calretix_home/"
+    cp -rn "$stubs/calretix_home/." "$home/calretix_home/"
     cp "$exe" "$home/programs/"
 fi
 
