@@ -15,7 +15,7 @@ mkdir -p "$reg/software/wow6432node" "$reg/system/currentcontrolset/control"
 values=$reg/system/currentcontrolset/control/values.xml
 if ! grep -qs 'name="WaitToKillServiceTimeout"' "$values"; then
     if [ -f "$values" ]; then
-        sed -i 's|</values>|<value name="WaitToKillServiceTimeout" type="string">5000</value></values>|' "$values"
+        sed -i -e 's|<values/>|<values></values>|' -e 's|</values>|<value name="WaitToKillServiceTimeout" type="string">5000</value></values>|' "$values"
     else
         echo '<values><value name="WaitToKillServiceTimeout" type="string">5000</value></values>' > "$values"
     fi
