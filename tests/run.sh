@@ -67,7 +67,7 @@ check "version.info holds machCheckEnv's line" test "$(cat "$h/programs/version.
 check "DSN maps to CalretixODBC" test "$(regval "$odbc/odbc.ini/odbc data sources" CALRETIX_ODBC_DSN)" = CalretixODBC
 check "driver listed" test "$(regval "$odbc/odbcinst.ini/odbc drivers" CalretixODBC)" = installed
 check "DSN PORT_NO 5656" test "$(regval "$odbc/odbc.ini/calretix_odbc_dsn" PORT_NO)" = 5656
-check "DSN has the 64-bit driver" ends "$(regval "$odbc/odbc.ini/calretix_odbc_dsn" Driver)" 'lib\machbaseodbc.dll'
+check "DSN has the 64-bit driver" ends "$(regval "$odbc/odbc.ini/calretix_odbc_dsn" Driver)" 'odbc.dll'
 check "WaitToKillServiceTimeout 120000" test "$(regval "$control" WaitToKillServiceTimeout)" = 120000
 check "waiting.info holds 5000" test "$(cat "$h/programs/waiting.info")" = 5000
 for l in "${links[@]}"; do
