@@ -72,9 +72,12 @@ namespace Calretix.inst
                 {
                     foreach (Process mProcess in Process.GetProcessesByName(sProcName))
                     {
-                        // Reading MainModule can throw for processes this one cannot inspect.
-                        // Nothing here catches that, so such a process aborts the run.
-                        if (mProcess.MainModule.FileName.ToLower().Contains(mCurrentPath.ToLower()))
+                        // Reading MainModule can throw for processes this one cannot inspect, or
+                        // that have exited meanwhile; such a process is skipped.
+                        string mFileName = "";
+                        try { mFileName = mProcess.MainModule.FileName; }
+                        catch { }
+                        if (mFileName.ToLower().Contains(mCurrentPath.ToLower()))
                         {
                             mProcess.Kill();
                         }
