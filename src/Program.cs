@@ -623,6 +623,9 @@ namespace Calretix.inst
                     }
                 };
                 mConsole.Start();
+                // Both redirected streams are drained, so a tool that writes much does not block.
+                mConsole.BeginOutputReadLine();
+                mConsole.BeginErrorReadLine();
                 mConsole.WaitForExit();
                 mConsole.Close();
 

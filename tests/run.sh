@@ -76,6 +76,11 @@ done
 echo "PORT_NO = 7000" >"$d/conf/calretix.conf"
 run I "$h"; check "second I exits 0" test $? -eq 0
 check "second I keeps an edited calretix.conf" grep -q 7000 "$d/conf/calretix.conf"
+mv "$d/bin/machadmin.exe" "$d/bin/machadmin.orig"; rm "$d/dbs/mhdb"
+printf '#!/bin/sh\nseq 100000; seq 100000 >&2\nexec "$(dirname "$0")/machadmin.orig" "$@"\n' >"$d/bin/machadmin.exe"
+chmod +x "$d/bin/machadmin.exe"
+timeout 60 stubs/setup.sh "$h" I "$h" >>"$t/out.txt" 2>&1; check "I with a talkative machadmin exits 0" test $? -eq 0
+check "I with a talkative machadmin creates dbs/mhdb" test -e "$d/dbs/mhdb"
 
 # 4. I with a 32-bit product: Wow6432Node and the _32.dll driver
 fresh
