@@ -99,10 +99,10 @@ namespace Calretix.inst
                     // Among the mach*.exe files directly in the home folder, the one with the
                     // latest write time also gets a value of 1. If the folder or the files are
                     // missing, the catch leaves only the two fixed entries.
-                    FileInfo mLastestFile = mDir.GetFiles("mach*.exe").OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
-                    if (mLastestFile != null)
+                    FileInfo mLatestFile = mDir.GetFiles("mach*.exe").OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
+                    if (mLatestFile != null)
                     {
-                        mRegKey.SetValue(mLastestFile.FullName, 1);
+                        mRegKey.SetValue(mLatestFile.FullName, 1);
                     }
                 }
                 catch { }
@@ -529,11 +529,10 @@ namespace Calretix.inst
                 // On reinstall ("RM"), every folder directly under calretix_home except conf, dbs,
                 // trc and webadmin is removed. Databases, traces and configuration are kept.
                 string[] mIgnFolders = { "conf", "dbs", "trc", "webadmin" };
-                DirectoryInfo Splitmdir = new DirectoryInfo(mDbHome);
-                foreach (DirectoryInfo mDir in Splitmdir.GetDirectories())
+                DirectoryInfo mDbHomeDir = new DirectoryInfo(mDbHome);
+                foreach (DirectoryInfo mDir in mDbHomeDir.GetDirectories())
                 {
-                    string smDir = mDir.Name;
-                    if (!mIgnFolders.Contains(smDir))
+                    if (!mIgnFolders.Contains(mDir.Name))
                     {
                         try { Directory.Delete(mDir.FullName, true); }
                         catch { }
@@ -629,7 +628,7 @@ namespace Calretix.inst
                 mConsole.WaitForExit();
                 mConsole.Close();
 
-                Process mArgssProcess = new Process()
+                Process mNetStartProcess = new Process()
                 {
                     StartInfo =
                     {
@@ -641,9 +640,9 @@ namespace Calretix.inst
                         RedirectStandardError = true,
                     }
                 };
-                mArgssProcess.Start();
-                mArgssProcess.WaitForExit();
-                mArgssProcess.Close();
+                mNetStartProcess.Start();
+                mNetStartProcess.WaitForExit();
+                mNetStartProcess.Close();
                 WriteTextFile(mInstalLogPath, "[END]   Create Database");
             }
 
@@ -655,10 +654,10 @@ namespace Calretix.inst
                 // deleted before a single current-user shortcut is written. This means a reinstall
                 // never leaves duplicates.
                 string mShortPathCommon = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "Calretix") + ".lnk";
-                FileInfo mLinkFileCommom = new FileInfo(mShortPathCommon);
-                if (mLinkFileCommom.Exists)
+                FileInfo mLinkFileCommon = new FileInfo(mShortPathCommon);
+                if (mLinkFileCommon.Exists)
                 {
-                    mLinkFileCommom.Delete();
+                    mLinkFileCommon.Delete();
                     WriteTextFile(mInstalLogPath, "Deleted Shortcut Path is \"" + mShortPathCommon + "\"");
                 }
                 string mShortPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Calretix") + ".lnk";
@@ -684,15 +683,14 @@ namespace Calretix.inst
                 {
                     Directory.CreateDirectory(mStartMenuPath);
                 }
-                string tStartMenuPath = Path.Combine(mStartMenuPath, "Calretix") + ".lnk";
-                FileInfo mtLinkFile = new FileInfo(tStartMenuPath);
-                if (mtLinkFile.Exists)
+                string mStartMenuLinkPath = Path.Combine(mStartMenuPath, "Calretix") + ".lnk";
+                FileInfo mStartMenuLinkFile = new FileInfo(mStartMenuLinkPath);
+                if (mStartMenuLinkFile.Exists)
                 {
-                    mtLinkFile.Delete();
-                    WriteTextFile(mInstalLogPath, "Deleted StartMenu Shortcut Path is \"" + tStartMenuPath + "\"");
+                    mStartMenuLinkFile.Delete();
+                    WriteTextFile(mInstalLogPath, "Deleted StartMenu Shortcut Path is \"" + mStartMenuLinkPath + "\"");
                 }
-                string mLnkPath = tStartMenuPath;
-                IWshRuntimeLibrary.IWshShortcut alink = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(mLnkPath);
+                IWshRuntimeLibrary.IWshShortcut alink = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(mStartMenuLinkPath);
                 alink.Description = "Calretix";
                 alink.WorkingDirectory = mDbHome;
                 alink.IconLocation = mHomePath + "programs\\Resources\\mach_favi_128.ico";
@@ -704,10 +702,10 @@ namespace Calretix.inst
             {
                 WriteTextFile(mInstalLogPath, "[START] Remove Shortcut");
                 string mShortPathCommon = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "Calretix") + ".lnk";
-                FileInfo mLinkFileCommom = new FileInfo(mShortPathCommon);
-                if (mLinkFileCommom.Exists)
+                FileInfo mLinkFileCommon = new FileInfo(mShortPathCommon);
+                if (mLinkFileCommon.Exists)
                 {
-                    mLinkFileCommom.Delete();
+                    mLinkFileCommon.Delete();
                     WriteTextFile(mInstalLogPath, "Deleted Shortcut Path is \"" + mShortPathCommon + "\"");
                 }
                 string mShortPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Calretix") + ".lnk";
