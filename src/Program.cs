@@ -196,13 +196,13 @@ namespace Calretix.inst
                         SW.Write(sTemp);
                     }
                 }
-                CopyNoneFile(mDbHome + "\\conf\\machcollector.conf.sample", mDbHome + "\\conf\\machcollector.conf");
+                CopyFileIfMissing(mDbHome + "\\conf\\machcollector.conf.sample", mDbHome + "\\conf\\machcollector.conf");
                 // These copies only create a target that does not exist. The true flag then
                 // removes the source template, so after install only the live license and web
                 // admin config files remain.
-                CopyNoneFile(mDbHome + "\\conf\\license.dat-community", mDbHome + "\\conf\\license.dat", true);
-                CopyNoneFile(mDbHome + "\\webadmin\\flask\\MWA.conf.sample", mDbHome + "\\webadmin\\flask\\MWA.conf", true);
-                CopyNoneFile(mDbHome + "\\webadmin\\flask\\mail.conf.sample", mDbHome + "\\webadmin\\flask\\mail.conf", true);
+                CopyFileIfMissing(mDbHome + "\\conf\\license.dat-community", mDbHome + "\\conf\\license.dat", true);
+                CopyFileIfMissing(mDbHome + "\\webadmin\\flask\\MWA.conf.sample", mDbHome + "\\webadmin\\flask\\MWA.conf", true);
+                CopyFileIfMissing(mDbHome + "\\webadmin\\flask\\mail.conf.sample", mDbHome + "\\webadmin\\flask\\mail.conf", true);
                 WriteTextFile(mInstalLogPath, "[END]   set configuration file");
             }
 
@@ -752,7 +752,7 @@ namespace Calretix.inst
         /// removes the source even if the destination already existed. Copy and delete failures are
         /// ignored.
         /// </summary>
-        private static void CopyNoneFile(string aSrcFile, string aDstFile, bool aDelete = false)
+        private static void CopyFileIfMissing(string aSrcFile, string aDstFile, bool aDelete = false)
         {
             if (!File.Exists(aDstFile))
             {
