@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using System.ComponentModel;
 using System.ServiceProcess;
 using System.Configuration.Install;
 using System.Linq;
@@ -87,10 +86,9 @@ namespace Calretix.inst
 
                 WriteTextFile(mInstalLogPath, "[START] Fix program compatibility issues");
                 // HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Persisted
-                RegistryKey mRegKey = null;
                 // CreateSubKey on each level opens the key if it exists and creates it if not, so
                 // this chain also works on a profile that never had these keys.
-                mRegKey = Registry.CurrentUser.CreateSubKey("SOFTWARE").CreateSubKey("Microsoft").CreateSubKey("Windows NT").CreateSubKey("CurrentVersion").CreateSubKey("AppCompatFlags").CreateSubKey("Compatibility Assistant").CreateSubKey("Persisted");
+                RegistryKey mRegKey = Registry.CurrentUser.CreateSubKey("SOFTWARE").CreateSubKey("Microsoft").CreateSubKey("Windows NT").CreateSubKey("CurrentVersion").CreateSubKey("AppCompatFlags").CreateSubKey("Compatibility Assistant").CreateSubKey("Persisted");
                 mRegKey.SetValue(mHomePath + "programs\\machset.exe", 1);
                 mRegKey.SetValue(mHomePath + "programs\\machwin.exe", 2);
                 try
@@ -126,8 +124,7 @@ namespace Calretix.inst
             }
 
 
-            string mEnvVariable;
-            mEnvVariable = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("PATH");
+            string mEnvVariable = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("PATH");
             // Any earlier entries for this install's bin, lib and programs folders are stripped
             // from the machine PATH first. This keeps reinstalls from adding duplicates and lets
             // uninstall write the result back as-is. Each entry is removed with its ';' and, for a
@@ -237,7 +234,7 @@ namespace Calretix.inst
                 {
                     bODBC32 = true;
                 }
-                if ((Environment.Is64BitOperatingSystem) & (bODBC32))
+                if (Environment.Is64BitOperatingSystem && bODBC32)
                 {
                     mLocalReg = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).OpenSubKey("Wow6432Node", true);
                 }
@@ -345,7 +342,7 @@ namespace Calretix.inst
                         bODBC32 = true;
                     }
                 }
-                if ((Environment.Is64BitOperatingSystem) & (bODBC32))
+                if (Environment.Is64BitOperatingSystem && bODBC32)
                 {
                     mLocalReg = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).OpenSubKey("Wow6432Node", true).OpenSubKey("ODBC", true);
                 }
