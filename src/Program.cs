@@ -187,7 +187,7 @@ namespace Calretix.inst
                     {
                         sTemp = SR.ReadToEnd();
                     }
-                    sTemp.Replace("5656", mPortNo);
+                    sTemp = sTemp.Replace("5656", mPortNo);
                     using (StreamWriter SW = new StreamWriter(mDbHome + "\\conf\\calretix.conf"))
                     {
                         SW.Write(sTemp);
